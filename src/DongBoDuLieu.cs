@@ -69,7 +69,6 @@ namespace DongBoDuLieu
         /// </summary>
         protected override void OnStart(string[] args)
         {
-            Debugger.Launch();
             try
             {
                 // Settings live in a shared static holder. They are created only on first start,

@@ -1,0 +1,42 @@
+#!/usr/bin/env bash
+# Dùng chung cho scripts/start.sh và scripts/test.sh: cài những gói còn thiếu (Debian), dựng chương
+# trình vào run/ và các bản thay thế trong stubs/ vào run/stubs/, rồi mở màn hình ảo cho biểu tượng khay.
+set -euo pipefail
+ROOT="$(cd "$(dirname "${BASH_SOURCE[0]}")/.." && pwd)"
+RUN="$ROOT/run"
+
+need=()
+command -v mcs >/dev/null || need+=(mono-complete)
+command -v mono-service >/dev/null || need+=(mono-4.0-service)
+command -v Xvfb >/dev/null || need+=(xvfb)
+command -v sqlite3 >/dev/null || need+=(sqlite3)
+command -v busybox >/dev/null || need+=(busybox)
+command -v openssl >/dev/null || need+=(openssl)
+if [ ${#need[@]} -gt 0 ]; then
+    apt-get update -q
+    DEBIAN_FRONTEND=noninteractive apt-get install -y -q "${need[@]}"
+fi
+
+dotnet build "$ROOT/src/DongBoDuLieu.csproj" -c Release -o "$RUN" -nologo -v q
+mkdir -p "$RUN/stubs"
+mcs -nologo -out:"$RUN/stubs/SqlServerStub.exe" -r:System.Data -r:Mono.Data.Sqlite "$ROOT/stubs/SqlServerStub.cs"
+
+# Tạo CSDL <thư mục>/<tên>.db từ db/schema.sql khi chưa có
+create_database() {
+    [ -f "$1/$2.db" ] || sqlite3 "$1/$2.db" < "$ROOT/db/schema.sql"
+}
+
+# Chờ tới khi cổng TCP trên máy này mở
+wait_port() {
+    for _ in $(seq 1 100); do
+        (exec 3<>"/dev/tcp/127.0.0.1/$1") 2>/dev/null && return 0
+        sleep 0.2
+    done
+    echo "port $1 did not open" >&2
+    return 1
+}
+
+if [ -z "${DISPLAY:-}" ]; then
+    export DISPLAY=:99
+    [ -e /tmp/.X11-unix/X99 ] || { Xvfb :99 -nolisten tcp >/dev/null 2>&1 & sleep 1; }
+fi

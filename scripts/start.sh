@@ -1,0 +1,18 @@
+#!/usr/bin/env bash
+# Chạy dịch vụ DongBoDuLieu dưới mono-service (tiền cảnh), với CSDL Trung tâm và Trạm trên bản thay
+# thế SQL Server (stubs/) và syslog của busybox in ra màn hình. Dừng: kill $(cat run/DongBoDuLieu.lock)
+source "$(dirname "${BASH_SOURCE[0]}")/setup.sh"
+
+mkdir -p "$RUN/data"
+create_database "$RUN/data" central
+create_database "$RUN/data" branch
+[ -f "$RUN/c:\\SynSettings.txt" ] || cp "$ROOT/SynSettings.sample.txt" "$RUN/c:\\SynSettings.txt"
+
+[ -S /dev/log ] || { busybox syslogd -n -O /dev/stdout & sleep 0.5; }
+if ! (exec 3<>/dev/tcp/127.0.0.1/1433) 2>/dev/null; then
+    mono "$RUN/stubs/SqlServerStub.exe" "$RUN/data" 1433 &
+    wait_port 1433
+fi
+
+cd "$RUN"
+exec mono-service -d:"$RUN" -l:"$RUN/DongBoDuLieu.lock" -m:DongBoDuLieu --no-daemon DongBoDuLieu.exe
