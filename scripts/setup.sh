@@ -20,6 +20,23 @@ fi
 dotnet build "$ROOT/src/DongBoDuLieu.csproj" -c Release -o "$RUN" -nologo -v q
 mkdir -p "$RUN/stubs"
 mcs -nologo -out:"$RUN/stubs/SqlServerStub.exe" -r:System.Data -r:Mono.Data.Sqlite "$ROOT/stubs/SqlServerStub.cs"
+mcs -nologo -out:"$RUN/stubs/SmtpStub.exe" "$ROOT/stubs/SmtpStub.cs"
+
+# Chứng chỉ cho bản thay thế máy chủ thư: một CA riêng (được Mono tin qua cert-sync) ký cho localhost
+CERTS="$RUN/certs"
+if [ ! -f "$CERTS/localhost.pfx" ]; then
+    mkdir -p "$CERTS"
+    openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=DongBoDuLieu local CA" \
+        -keyout "$CERTS/ca.key" -out "$CERTS/ca.pem" 2>/dev/null
+    openssl req -newkey rsa:2048 -nodes -subj "/CN=localhost" \
+        -keyout "$CERTS/localhost.key" -out "$CERTS/localhost.csr" 2>/dev/null
+    printf 'subjectAltName=DNS:localhost,IP:127.0.0.1\nextendedKeyUsage=serverAuth\n' > "$CERTS/ext.cnf"
+    openssl x509 -req -days 3650 -in "$CERTS/localhost.csr" -CA "$CERTS/ca.pem" -CAkey "$CERTS/ca.key" \
+        -CAcreateserial -extfile "$CERTS/ext.cnf" -out "$CERTS/localhost.pem" 2>/dev/null
+    openssl pkcs12 -export -legacy -passout pass: -in "$CERTS/localhost.pem" -inkey "$CERTS/localhost.key" \
+        -out "$CERTS/localhost.pfx"
+    cert-sync --quiet "$CERTS/ca.pem"
+fi
 
 # Tạo CSDL <thư mục>/<tên>.db từ db/schema.sql khi chưa có
 create_database() {

@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # Chạy dịch vụ DongBoDuLieu dưới mono-service (tiền cảnh), với CSDL Trung tâm và Trạm trên bản thay
-# thế SQL Server (stubs/) và syslog của busybox in ra màn hình. Dừng: kill $(cat run/DongBoDuLieu.lock)
+# thế SQL Server và máy chủ thư (stubs/) và syslog của busybox in ra màn hình. Dừng: kill $(cat run/DongBoDuLieu.lock)
 source "$(dirname "${BASH_SOURCE[0]}")/setup.sh"
 
 mkdir -p "$RUN/data"
@@ -12,6 +12,10 @@ create_database "$RUN/data" branch
 if ! (exec 3<>/dev/tcp/127.0.0.1/1433) 2>/dev/null; then
     mono "$RUN/stubs/SqlServerStub.exe" "$RUN/data" 1433 &
     wait_port 1433
+fi
+if ! (exec 3<>/dev/tcp/127.0.0.1/587) 2>/dev/null; then
+    mono "$RUN/stubs/SmtpStub.exe" "$RUN/mail" "$CERTS/localhost.pfx" 587 &
+    wait_port 587
 fi
 
 cd "$RUN"

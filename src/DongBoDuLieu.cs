@@ -352,9 +352,37 @@ namespace DongBoDuLieu
         }
         private void SendEmail(string error, string caption)
         {
+            subject = caption;
+            body = error;
+            SendEmail();
         }
         private void SendEmail(string error, string caption, string sql1, string sql2)
         {
+            subject = caption;
+            body = error + "\n\nSQL1: " + sql1 + "\nSQL2: " + sql2;
+            SendEmail();
+        }
+        /// <summary>
+        /// Sends subject and body to emailTo. The mail server is the appSettings key "SmtpAddress"
+        /// of the program's config file, smtpAddress when the key is missing. A failure to send is
+        /// written to the log file and does not stop the sync.
+        /// </summary>
+        private void SendEmail()
+        {
+            try
+            {
+                using (MailMessage mail = new MailMessage(emailFrom, emailTo, subject, body))
+                using (SmtpClient smtp = new SmtpClient(System.Configuration.ConfigurationManager.AppSettings["SmtpAddress"] ?? smtpAddress, portNumber))
+                {
+                    smtp.EnableSsl = enableSSL;
+                    smtp.Credentials = new System.Net.NetworkCredential(emailFrom, password);
+                    smtp.Send(mail);
+                }
+            }
+            catch (Exception ex)
+            {
+                ErrorLogging(ex);
+            }
         }
         /// <summary>
         /// Appends an exception block with message and stack trace to the log file, creating the
