@@ -131,11 +131,8 @@ namespace DongBoDuLieu
                     string newPostFix = counter.ToString();
                     int len = newPostFix.Length;
                     for (int i = len; i < noDigits; i++) { newPostFix = "0" + newPostFix; }
-                    string newSoChungTu = "";
-                    if (tangTheoTungSoMay)
-                        newSoChungTu = GetSoMay() + prefix + newPostFix;
-                    else
-                        newSoChungTu = prefix + newPostFix;
+                    // prefix already holds the machine number when tangTheoTungSoMay is set
+                    string newSoChungTu = prefix + newPostFix;
                     cmd.CommandText = "SELECT So FROM ChungTu WHERE So = @So ";
                     cmd.Parameters.Clear();
                     cmd.Parameters.AddWithValue("@So", newSoChungTu);
@@ -395,7 +392,7 @@ namespace DongBoDuLieu
             {
                 x = (int)(tien / 1000000000);
                 tien = tien % 1000000000;
-                str = str + DocTien(x).Trim() + " tỉ ";
+                str = str + DocTien(x, "").Trim() + " tỉ ";
             }
             if (str != "" || tien >= 1000000)
             {
@@ -428,7 +425,7 @@ namespace DongBoDuLieu
             {
                 x = (int)(tien / 1000000000);
                 tien = tien % 1000000000;
-                temp = temp + DocTien(x).Trim() + " tỉ ";
+                temp = temp + DocTien(x, "").Trim() + " tỉ ";
             }
             if (temp != "" || tien >= 1000000)
             {
