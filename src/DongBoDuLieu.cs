@@ -1813,6 +1813,13 @@ namespace DongBoDuLieu
         private void notifyIcon_MouseDoubleClick(object sender, MouseEventArgs e)
         {
         }
+        /// <summary>
+        /// Tray menu "Bắt đầu đồng bộ": runs one sync pass at once.
+        /// </summary>
+        private void bắtĐầuĐồngBộToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            SynData();
+        }
         #endregion
         #region Component Designer
 
@@ -1869,6 +1876,7 @@ namespace DongBoDuLieu
             this.bắtĐầuĐồngBộToolStripMenuItem.Name = "bắtĐầuĐồngBộToolStripMenuItem";
             this.bắtĐầuĐồngBộToolStripMenuItem.Size = new System.Drawing.Size(167, 22);
             this.bắtĐầuĐồngBộToolStripMenuItem.Text = "Bắt đầu đồng bộ";
+            this.bắtĐầuĐồngBộToolStripMenuItem.Click += new System.EventHandler(this.bắtĐầuĐồngBộToolStripMenuItem_Click);
             // 
             // tựĐộngĐồngBộToolStripMenuItem
             // 
