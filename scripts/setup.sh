@@ -22,11 +22,12 @@ mkdir -p "$RUN/stubs"
 mcs -nologo -out:"$RUN/stubs/SqlServerStub.exe" -r:System.Data -r:Mono.Data.Sqlite "$ROOT/stubs/SqlServerStub.cs"
 mcs -nologo -out:"$RUN/stubs/SmtpStub.exe" "$ROOT/stubs/SmtpStub.cs"
 
-# Chứng chỉ cho bản thay thế máy chủ thư: một CA riêng (được Mono tin qua cert-sync) ký cho localhost
+# Chứng chỉ cho bản thay thế máy chủ thư: một CA riêng (được Mono tin qua cert-sync) ký cho localhost;
+# tên CA mang thời điểm tạo để CA của một lần dựng khác trong kho tin cậy của Mono không bị nhầm với nó
 CERTS="$RUN/certs"
 if [ ! -f "$CERTS/localhost.pfx" ]; then
     mkdir -p "$CERTS"
-    openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=DongBoDuLieu local CA" \
+    openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=DongBoDuLieu local CA $(date +%s%N)" \
         -keyout "$CERTS/ca.key" -out "$CERTS/ca.pem" 2>/dev/null
     openssl req -newkey rsa:2048 -nodes -subj "/CN=localhost" \
         -keyout "$CERTS/localhost.key" -out "$CERTS/localhost.csr" 2>/dev/null
