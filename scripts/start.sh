@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # Chạy dịch vụ DongBoDuLieu dưới mono-service (tiền cảnh), với CSDL Trung tâm và Trạm trên bản thay
-# thế SQL Server và máy chủ thư (stubs/) và syslog của busybox in ra màn hình. Dừng: kill $(cat run/DongBoDuLieu.lock)
+# thế SQL Server và máy chủ thư (stubs/) và syslog in ra màn hình. Dừng: kill $(cat run/DongBoDuLieu.lock)
 source "$(dirname "${BASH_SOURCE[0]}")/setup.sh"
 
 mkdir -p "$RUN/data"
@@ -8,7 +8,12 @@ create_database "$RUN/data" central
 create_database "$RUN/data" branch
 [ -f "$RUN/c:\\SynSettings.txt" ] || cp "$ROOT/SynSettings.sample.txt" "$RUN/c:\\SynSettings.txt"
 
-[ -S /dev/log ] || { busybox syslogd -n -O /dev/stdout & sleep 0.5; }
+# syslog của mono-service: busybox ghi vào /var/log/messages, tail in ra màn hình này
+[ -S /dev/log ] || busybox syslogd -O /var/log/messages
+touch /var/log/messages
+tail -n 0 -F /var/log/messages &
+TAIL_PID=$!
+trap 'kill $TAIL_PID 2>/dev/null' EXIT
 if ! (exec 3<>/dev/tcp/127.0.0.1/1433) 2>/dev/null; then
     mono "$RUN/stubs/SqlServerStub.exe" "$RUN/data" 1433 &
     wait_port 1433
@@ -19,4 +24,4 @@ if ! (exec 3<>/dev/tcp/127.0.0.1/587) 2>/dev/null; then
 fi
 
 cd "$RUN"
-exec mono-service -d:"$RUN" -l:"$RUN/DongBoDuLieu.lock" -m:DongBoDuLieu --no-daemon DongBoDuLieu.exe
+mono-service -d:"$RUN" -l:"$RUN/DongBoDuLieu.lock" -m:DongBoDuLieu --no-daemon DongBoDuLieu.exe
