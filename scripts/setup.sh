@@ -54,7 +54,12 @@ wait_port() {
     return 1
 }
 
+# Màn hình ảo :99; một khóa còn lại từ Xvfb đã dừng thì được dọn trước
 if [ -z "${DISPLAY:-}" ]; then
     export DISPLAY=:99
-    [ -e /tmp/.X11-unix/X99 ] || { Xvfb :99 -nolisten tcp >/dev/null 2>&1 & sleep 1; }
+    if ! { [ -f /tmp/.X99-lock ] && kill -0 $(cat /tmp/.X99-lock) 2>/dev/null; }; then
+        rm -f /tmp/.X99-lock /tmp/.X11-unix/X99
+        Xvfb :99 -nolisten tcp >/dev/null 2>&1 &
+        sleep 1
+    fi
 fi

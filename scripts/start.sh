@@ -9,7 +9,10 @@ create_database "$RUN/data" branch
 [ -f "$RUN/c:\\SynSettings.txt" ] || cp "$ROOT/SynSettings.sample.txt" "$RUN/c:\\SynSettings.txt"
 
 # syslog của mono-service: busybox ghi vào /var/log/messages, tail in ra màn hình này
-[ -S /dev/log ] || busybox syslogd -O /var/log/messages
+if ! { [ -f /var/run/syslogd.pid ] && kill -0 $(cat /var/run/syslogd.pid) 2>/dev/null; }; then
+    rm -f /dev/log
+    busybox syslogd -O /var/log/messages
+fi
 touch /var/log/messages
 tail -n 0 -F /var/log/messages &
 TAIL_PID=$!
