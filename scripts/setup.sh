@@ -44,10 +44,15 @@ create_database() {
     [ -f "$1/$2.db" ] || sqlite3 "$1/$2.db" < "$ROOT/db/schema.sql"
 }
 
+# Cổng TCP trên máy này đã mở chưa
+port_open() {
+    (exec 3<>"/dev/tcp/127.0.0.1/$1") 2>/dev/null
+}
+
 # Chờ tới khi cổng TCP trên máy này mở
 wait_port() {
     for _ in $(seq 1 100); do
-        (exec 3<>"/dev/tcp/127.0.0.1/$1") 2>/dev/null && return 0
+        port_open "$1" && return 0
         sleep 0.2
     done
     echo "port $1 did not open" >&2

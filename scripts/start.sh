@@ -17,11 +17,11 @@ touch /var/log/messages
 tail -n 0 -F /var/log/messages &
 TAIL_PID=$!
 trap 'kill $TAIL_PID 2>/dev/null' EXIT
-if ! (exec 3<>/dev/tcp/127.0.0.1/1433) 2>/dev/null; then
+if ! port_open 1433; then
     mono "$RUN/stubs/SqlServerStub.exe" "$RUN/data" 1433 &
     wait_port 1433
 fi
-if ! (exec 3<>/dev/tcp/127.0.0.1/587) 2>/dev/null; then
+if ! port_open 587; then
     mono "$RUN/stubs/SmtpStub.exe" "$RUN/mail" "$CERTS/localhost.pfx" 587 &
     wait_port 587
 fi

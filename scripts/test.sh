@@ -9,7 +9,7 @@ sqlite3 "$DONGBO_TEST_SQL_DATA/template.sqlite" < "$ROOT/db/schema.sql"
 mono "$RUN/stubs/SqlServerStub.exe" "$DONGBO_TEST_SQL_DATA" "$DONGBO_TEST_SQL_PORT" > "$DONGBO_TEST_SQL_DATA/stub.log" 2>&1 &
 SQL_PID=$!; SMTP_PID=
 trap 'kill $SQL_PID $SMTP_PID 2>/dev/null' EXIT
-if (exec 3<>/dev/tcp/127.0.0.1/587) 2>/dev/null; then
+if port_open 587; then
     echo "port 587 is taken (the start command's mail stand-in?): stop it first" >&2
     exit 1
 fi
