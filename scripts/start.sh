@@ -26,5 +26,11 @@ if ! port_open 587; then
     wait_port 587
 fi
 
+# Vùng thông báo cho biểu tượng khay trên màn hình (thay cho khay hệ thống của Windows): trayer của Debian
+if ! pgrep -x trayer >/dev/null; then
+    trayer --edge top --align right --widthtype request --height 32 >/dev/null 2>&1 &
+    sleep 1
+fi
+
 cd "$RUN"
 mono-service -d:"$RUN" -l:"$RUN/DongBoDuLieu.lock" -m:DongBoDuLieu --no-daemon DongBoDuLieu.exe

@@ -19,9 +19,15 @@ namespace DongBoDuLieu
 {
     public partial class DongBoDuLieu : ServiceBase
     {
+        /// <summary>
+        /// The context of the thread that created the tray icon and runs its message loop; Mono
+        /// paints the icon's balloons and disposes it cleanly only on that thread.
+        /// </summary>
+        private SynchronizationContext _TrayContext;
         public DongBoDuLieu()
         {
             InitializeComponent();
+            _TrayContext = SynchronizationContext.Current;
         }
         /// <summary>
         /// Loads the thirteen settings from the text file, one value per line. The line order is
@@ -136,7 +142,7 @@ namespace DongBoDuLieu
         protected override void OnStop()
         {
             _timer.Dispose();
-            notifyIcon.Dispose();
+            _TrayContext.Send(delegate { notifyIcon.Dispose(); }, null);
             // Respond to a Stop command. Stop threads, release resources, and 
             // do other cleanup operations here.
         }
@@ -210,9 +216,19 @@ namespace DongBoDuLieu
         {
             LocalSettings.HeThong.TuDongDongBo = true;
             notifyIcon.ContextMenuStrip = contextMenuStrip;
-            notifyIcon.BalloonTipText = "Đồng bộ CSDL giữa các cửa hàng.";
-            notifyIcon.BalloonTipTitle = "Chương trình đồng bộ";
-            notifyIcon.ShowBalloonTip(1);
+            ShowBalloon("Đồng bộ CSDL giữa các cửa hàng.", "Chương trình đồng bộ");
+        }
+        /// <summary>
+        /// Shows the balloon from the tray icon's own thread, whichever thread asks for it.
+        /// </summary>
+        private void ShowBalloon(string message, string caption)
+        {
+            _TrayContext.Post(delegate
+            {
+                notifyIcon.BalloonTipText = message;
+                notifyIcon.BalloonTipTitle = caption;
+                notifyIcon.ShowBalloonTip(1);
+            }, null);
         }
        
 
@@ -320,9 +336,7 @@ namespace DongBoDuLieu
         {
             try
             {
-                notifyIcon.BalloonTipText = message;
-                notifyIcon.BalloonTipTitle = caption;
-                notifyIcon.ShowBalloonTip(1);
+                ShowBalloon(message, caption);
                 if (sendEmail) SendEmail(message, caption);//Nên gửi email đi khi mà đã flashing screen tên trên notify
                 ErrorLogging(message);
             }
@@ -339,9 +353,7 @@ namespace DongBoDuLieu
         {
             try
             {
-                notifyIcon.BalloonTipText = message;
-                notifyIcon.BalloonTipTitle = caption;
-                notifyIcon.ShowBalloonTip(1);
+                ShowBalloon(message, caption);
                 if (sendEmail) SendEmail(message, caption, sql1, sql2);//Nên gửi email đi khi mà đã flashing screen tên trên notify
                 ErrorLogging(message);
             }
