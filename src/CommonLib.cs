@@ -262,9 +262,9 @@ namespace DongBoDuLieu
                 cn.Open();
                 SqlCommand cmd = cn.CreateCommand();
                 cmd.CommandText = string.Format("SELECT TOP 1 A.Ngay \n"
-                    + "FROM (SELECT TOP 1 Ngay FROM ChungTu WHERE LoaiChungTuID = 302 \n"
+                    + "FROM (SELECT Ngay FROM ChungTu WHERE LoaiChungTuID = 302 \n"
                     + "UNION \n"
-                    + "SELECT  TOP 1 ThoiDiem AS Ngay FROM ThoiDiemKhoaSo ) A \n"
+                    + "SELECT ThoiDiem AS Ngay FROM ThoiDiemKhoaSo ) A \n"
                     + "ORDER BY Ngay DESC");
                 SqlDataReader reader=cmd.ExecuteReader();
                 if (reader.Read())
@@ -306,9 +306,9 @@ namespace DongBoDuLieu
                 cn.Open();
                 SqlCommand cmd = cn.CreateCommand();
                 cmd.CommandText = string.Format("SELECT TOP 1 A.Ngay \n"
-                    + "FROM (SELECT TOP 1 Ngay FROM ChungTu WHERE Ngay < @ThoiDiem AND LoaiChungTuID = 302 \n"
+                    + "FROM (SELECT Ngay FROM ChungTu WHERE Ngay < @ThoiDiem AND LoaiChungTuID = 302 \n"
                     + "UNION \n"
-                    + "SELECT  TOP 1 ThoiDiem AS Ngay FROM ThoiDiemKhoaSo WHERE ThoiDiem < @ThoiDiem) A \n"
+                    + "SELECT ThoiDiem AS Ngay FROM ThoiDiemKhoaSo WHERE ThoiDiem < @ThoiDiem) A \n"
                     + "ORDER BY Ngay DESC");
                 cmd.Parameters.Clear();
                 cmd.Parameters.AddWithValue("ThoiDiem", thoiDiem);

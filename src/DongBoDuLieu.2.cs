@@ -137,10 +137,6 @@ namespace DongBoDuLieu
             try
             {
                 string path = CommonLib.ThuMucGoc + @"\Settings.dat";
-                // The old file is deleted before the new one is written; a failure after this
-                // point leaves no settings file, and the next load falls back to defaults.
-                if (System.IO.File.Exists(path))
-                    File.Delete(path);
 
                 System.IO.MemoryStream ms = new System.IO.MemoryStream();
                 System.Runtime.Serialization.Formatters.Binary.BinaryFormatter formatter = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
@@ -151,6 +147,10 @@ namespace DongBoDuLieu
                 // stops at the end of the object graph when reading back.
                 string stringSaveSetting = CommonLib.EncryptBytes2String(ms.GetBuffer(), "abc");
 
+                // The old file is deleted only once the new text is ready; a failure in writing
+                // after this point leaves no settings file, and the next load falls back to defaults.
+                if (System.IO.File.Exists(path))
+                    File.Delete(path);
                 System.IO.StreamWriter sw = new System.IO.StreamWriter(path);
                 sw.Write(stringSaveSetting);
                 sw.Close();
@@ -464,9 +464,9 @@ namespace DongBoDuLieu
             _ExceptionType = exType;
         }
         /// <summary>
-        /// originalMessage is accepted but not stored.
+        /// originalMessage is kept as the message of the inner exception.
         /// </summary>
-        public CustomException(string message, string originalMessage) : base(message)
+        public CustomException(string message, string originalMessage) : base(message, new Exception(originalMessage))
         {
         }
         public CustomException(string message)

@@ -45,10 +45,17 @@ namespace DongBoDuLieu
             // calls below turn those nulls into 0.
             string[] str = new string[20];
             System.IO.StreamReader sr = new System.IO.StreamReader(@"c:\SynSettings.txt");
-            while ((str[i] = sr.ReadLine()) != null)
+            try
             {
-                i++;
-            };
+                while ((str[i] = sr.ReadLine()) != null)
+                {
+                    i++;
+                };
+            }
+            finally
+            {
+                sr.Close();
+            }
             LocalSettings.HeThong.DB_Server = str[1];
             LocalSettings.HeThong.DB_UID = str[2];
             LocalSettings.HeThong.DB_PASS = str[3];
@@ -66,12 +73,11 @@ namespace DongBoDuLieu
             // still cast without error.
             LocalSettings.HeThong.ChieuDongBo = (ChieuDongBo)Convert.ToInt32(str[12]);
             LocalSettings.HeThong.KieuDongBo = (KieuDongBo)Convert.ToInt32(str[13]);
-            sr.Close();
         }
         /// <summary>
         /// Creates settings if needed, reads the file, shows the tray notice and runs one sync at
         /// once. After that, a timer checks every minute whether a new cycle is due. Any exception
-        /// here is swallowed, so a bad settings file leaves the service running without a timer.
+        /// here is written to the log file and thrown again, so a bad settings file stops the start.
         /// </summary>
         protected override void OnStart(string[] args)
         {
@@ -97,8 +103,10 @@ namespace DongBoDuLieu
                 // the configured cycle has passed.
                 _timer = new System.Threading.Timer(callback, null, 60000, 60000);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                ErrorLogging(ex);
+                throw;
             }
         }
         /// <summary>
@@ -131,17 +139,18 @@ namespace DongBoDuLieu
             }
             catch (Exception ex)
             {
-                // A service usually has no visible desktop, so this box may not be seen by anyone.
-                MessageBox.Show("Không chạy tự đồng bộ theo chu kì được.\n Lỗi: " + ex.Message);
+                // A service has no desktop for a message box; the error goes to the balloon, the log
+                // file and the mail like the sync's own errors.
+                ShowMessageAutoClose("Không chạy tự đồng bộ theo chu kì được.\n Lỗi: " + ex.Message, _CaptionInShowErrorMessage, 5000U, true, true);
             }
         }
         /// <summary>
         /// The timer and tray icon are disposed here. If OnStart failed before creating the timer,
-        /// _timer is still null at this point.
+        /// _timer is still null at this point and only the icon is disposed.
         /// </summary>
         protected override void OnStop()
         {
-            _timer.Dispose();
+            if (_timer != null) _timer.Dispose();
             _TrayContext.Send(delegate { notifyIcon.Dispose(); }, null);
             // Respond to a Stop command. Stop threads, release resources, and 
             // do other cleanup operations here.
@@ -1171,7 +1180,7 @@ namespace DongBoDuLieu
                 throw new Exception(_ErrorMessage);
             }
             // i starts at 0, so the check below always passes.
-            int i = 0, recordCount = 0, recordCount1 = 0, recordCount2 = 0, done = 0, done2 = 0;
+            int i = 0, recordCount = 0, recordCount1 = 0, recordCount2 = 0, done = 0, done2 = 0, removed = 0;
             #endregion
             // Kiểm tra phiên đồng bộ có dữ liệu cần đồng bộ hay không, vì đôi khi chỉ là picking vị trí xem con gì thì nó đồng bộ thiếu data nên nó vẫn xuống đây
             if (i >= 0)
@@ -1376,7 +1385,7 @@ namespace DongBoDuLieu
                                                         cmd1.CommandText = @"DELETE FROM SynInfo WHERE RecordID = @SynRecordID AND StoreID = @SynStoreID";
                                                         SetParameter(cmd1, "@SynRecordID", sRecordID);
                                                         SetParameter(cmd1, "@SynStoreID", storeID);
-                                                        cmd1.ExecuteNonQuery();
+                                                        removed += cmd1.ExecuteNonQuery();
                                                     }
                                                 }
                                                 // Counted even when the source row was missing and
@@ -1422,7 +1431,7 @@ namespace DongBoDuLieu
                                                     cmd1.CommandText = @"DELETE FROM SynInfo WHERE RecordID = @SynRecordID AND StoreID = @SynStoreID";
                                                     SetParameter(cmd1, "@SynRecordID", sRecordID);
                                                     SetParameter(cmd1, "@SynStoreID", storeID);
-                                                    cmd1.ExecuteNonQuery();
+                                                    removed += cmd1.ExecuteNonQuery();
                                                 }
                                                 // Also counted when the source row was missing, and
                                                 // then the SynInfo entry is kept.
@@ -1458,7 +1467,7 @@ namespace DongBoDuLieu
                                                 cmd1.CommandText = @"DELETE FROM SynInfo WHERE RecordID = @SynRecordID AND StoreID = @SynStoreID";
                                                 SetParameter(cmd1, "@SynRecordID", sRecordID);
                                                 SetParameter(cmd1, "@SynStoreID", storeID);
-                                                cmd1.ExecuteNonQuery();
+                                                removed += cmd1.ExecuteNonQuery();
                                                 done++;
                                             }
                                             catch (SqlException ex)
@@ -1615,7 +1624,7 @@ namespace DongBoDuLieu
                                                     cmd2.CommandText = @"DELETE FROM SynInfo WHERE RecordID = @SynRecordID AND StoreID = @SynStoreID";
                                                     SetParameter(cmd2, "@SynRecordID", sRecordID);
                                                     SetParameter(cmd2, "@SynStoreID", storeID);
-                                                    cmd2.ExecuteNonQuery();
+                                                    removed += cmd2.ExecuteNonQuery();
                                                 }
                                             }
                                             done2++;
@@ -1656,7 +1665,7 @@ namespace DongBoDuLieu
                                                 cmd2.CommandText = @"DELETE FROM SynInfo WHERE RecordID = @SynRecordID AND StoreID = @SynStoreID";
                                                 SetParameter(cmd2, "@SynRecordID", sRecordID);
                                                 SetParameter(cmd2, "@SynStoreID", storeID);
-                                                cmd2.ExecuteNonQuery();
+                                                removed += cmd2.ExecuteNonQuery();
                                             }
                                             done2++;
                                         }
@@ -1687,7 +1696,7 @@ namespace DongBoDuLieu
                                             cmd2.CommandText = @"DELETE FROM SynInfo WHERE RecordID = @SynRecordID AND StoreID = @SynStoreID";
                                             SetParameter(cmd2, "@SynRecordID", sRecordID);
                                             SetParameter(cmd2, "@SynStoreID", storeID);
-                                            cmd2.ExecuteNonQuery();
+                                            removed += cmd2.ExecuteNonQuery();
                                             done2++;
                                         }
                                         catch (SqlException ex)
@@ -1738,8 +1747,14 @@ namespace DongBoDuLieu
 
                         // Nếu <Đồng bộ theo blocks> thì phải liên tục tình trạng check rằng liệu còn bản ghi nào thỏa điều kiện không... Nếu có thì tiếp tục
                         // đồng bộ, nếu không thì dừng lại vòng lặp
-                        if (LocalSettings.HeThong.KieuDongBo == KieuDongBo.DongBoTheoBlock)
+                        // A pass that removed no SynInfo entry leaves the same entries pending, so
+                        // the loop stops there. This pass's connections are closed before the next.
+                        if (LocalSettings.HeThong.KieuDongBo == KieuDongBo.DongBoTheoBlock && removed > 0)
+                        {
+                            cnn1.Close();
+                            cnn2.Close();
                             SynData();
+                        }
                     #endregion / KẾT THÚC SYN
                 }
                 catch (CustomException ex)

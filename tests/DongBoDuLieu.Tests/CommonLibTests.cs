@@ -52,6 +52,11 @@ namespace DongBoDuLieu.Tests
             Assert.Equal(new DateTime(2026, 6, 30), CommonLib.GetThoiDiemKetChuyenGanNhat());
             Assert.Equal(new DateTime(2026, 3, 31), CommonLib.GetThoiDiemKetChuyenGanNhat(new DateTime(2026, 5, 1)));
             Assert.Equal(new DateTime(1900, 1, 1), CommonLib.GetThoiDiemKetChuyenGanNhat(new DateTime(2026, 3, 31)));
+
+            // A later closing voucher, stored after the first one, is the newest.
+            Harness.Sql(db, "INSERT INTO ChungTu (ChungTuID, So, Ngay, LoaiChungTuID) VALUES (3, N'KC02', @p0, 302)", new DateTime(2026, 8, 31));
+            Assert.Equal(new DateTime(2026, 8, 31), CommonLib.GetThoiDiemKetChuyenGanNhat());
+            Assert.Equal(new DateTime(2026, 8, 31), CommonLib.GetThoiDiemKetChuyenGanNhat(new DateTime(2026, 9, 15)));
         }
 
         [Fact]

@@ -1,4 +1,6 @@
+using System;
 using System.IO;
+using System.Reflection;
 using Xunit;
 
 namespace DongBoDuLieu.Tests
@@ -22,6 +24,24 @@ namespace DongBoDuLieu.Tests
                 Assert.Equal(ChieuDongBo.TramDenTrungTam, s.ChieuDongBo);
                 Assert.Equal(KieuDongBo.DongBoTheoBlock, s.KieuDongBo);
                 Assert.Contains("Lỗi kết nối đến CSDL Trung tâm", h.Log);
+            }
+        }
+
+        [Fact]
+        public void OnStartWithABadSettingsLineLogsTheErrorFailsAndStops()
+        {
+            using (Harness h = new Harness())
+            {
+                h.WriteSettings("127.0.0.1," + Harness.Port, ChieuDongBo.TrungTamDenTram, KieuDongBo.DongBoToanBo);
+                string file = Path.Combine(h.Folder, @"c:\SynSettings.txt");
+                string[] lines = File.ReadAllLines(file);
+                lines[10] = "mỗi phút";
+                File.WriteAllLines(file, lines);
+                h.Service = new global::DongBoDuLieu.DongBoDuLieu();
+                Exception ex = Assert.Throws<TargetInvocationException>(() => h.Call("OnStart", new object[] { new string[0] }));
+                Assert.IsType<FormatException>(ex.InnerException);
+                Assert.Contains(ex.InnerException.Message, h.Log);
+                h.Call("OnStop");
             }
         }
     }

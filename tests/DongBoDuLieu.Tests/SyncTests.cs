@@ -1,4 +1,5 @@
 using System;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace DongBoDuLieu.Tests
@@ -126,6 +127,23 @@ namespace DongBoDuLieu.Tests
                 Assert.Equal(0, Harness.Count(h.Central, "SynInfo"));
                 Assert.Contains("Được 100 bản ghi.", h.Log);
                 Assert.Contains("Được 30 bản ghi.", h.Log);
+            }
+        }
+
+        [Fact]
+        public void BlockModeStopsOnceAPassRemovesNothing()
+        {
+            using (Harness h = new Harness())
+            {
+                Item(h.Central, 1, "Sang");
+                Pending(h.Central, 2, 1, "VatTuHangHoa", 1, ChangeType.Insert);
+                // Item 9 is no longer in central: its entry stays pending after each pass.
+                Pending(h.Central, 2, 2, "VatTuHangHoa", 9, ChangeType.Insert);
+                h.Start(ChieuDongBo.TrungTamDenTram, KieuDongBo.DongBoTheoBlock);
+                Assert.Equal("Sang", Ten(h.Branch, 1));
+                Assert.Equal(1, Harness.Count(h.Central, "SynInfo"));
+                Assert.Equal(2, Regex.Matches(h.Log, "Đã đồng bộ xong!").Count);
+                Assert.DoesNotContain("Timeout", h.Log);
             }
         }
 
