@@ -41,7 +41,7 @@ namespace DongBoDuLieu.Tests
                 Exception ex = Assert.Throws<TargetInvocationException>(() => h.Call("OnStart", new object[] { new string[0] }));
                 Assert.IsType<FormatException>(ex.InnerException);
                 Assert.Contains(ex.InnerException.Message, h.Log);
-                h.Call("OnStop");
+                // Leaving the using block runs OnStop with no timer made.
             }
         }
     }
