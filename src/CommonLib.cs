@@ -29,10 +29,10 @@ namespace DongBoDuLieu
         /// </summary>
         /// <param name="tableName"></param>
         /// <param name="fieldName"></param>
-        /// <param name="suffix"></param>
+        /// <param name="prefix"></param>
         /// <param name="noDigits"></param>
         /// <returns></returns>
-        public static string GetSoHieuMacDinh(string tableName, string fieldName, string suffix, int noDigits)
+        public static string GetSoHieuMacDinh(string tableName, string fieldName, string prefix, int noDigits)
         {
             string strRet = "";
             if (fieldName == "")
@@ -53,7 +53,7 @@ namespace DongBoDuLieu
                     {
                         string soHieu = (string)reader[fieldName];
                         Regex regex =
-                            new Regex(string.Format(@"(?<=.*?)(\d)+", suffix));
+                            new Regex(string.Format(@"(?<=.*?)(\d)+", prefix));
                         Match mat = regex.Match(soHieu);
                         int sonew = 0;
                         try
@@ -69,7 +69,7 @@ namespace DongBoDuLieu
                         {
                             newSoHieu = "0" + newSoHieu;
                         }
-                        strRet = string.Format("{0}{1}", suffix, newSoHieu);
+                        strRet = string.Format("{0}{1}", prefix, newSoHieu);
                     }
                     else  //neu la so hieu dau tien
                     {
@@ -80,7 +80,7 @@ namespace DongBoDuLieu
                         {
                             newSoHieu = "0" + newSoHieu;
                         }
-                        strRet = string.Format("{0}{1}", suffix, newSoHieu);
+                        strRet = string.Format("{0}{1}", prefix, newSoHieu);
                     }
                 }
                 catch (Exception ex)
@@ -361,10 +361,10 @@ namespace DongBoDuLieu
 
         public static string Double2Money(double money){
             string str="";
-            bool IsPlus=false;
+            bool IsNegative=false;
             if (money < 0) {
                 money = -money;
-                IsPlus = true;
+                IsNegative = true;
             }
             double x=Math.Floor(money);
             while(x>=1000){
@@ -376,7 +376,7 @@ namespace DongBoDuLieu
             }
             str = ((int)(x % 1000)).ToString() + "." + str;
             if (str.EndsWith(".")) str = str.Substring(0,str.Length-1);
-            if (IsPlus) str = "-" + str;
+            if (IsNegative) str = "-" + str;
             return str;
         }
 

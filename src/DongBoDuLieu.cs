@@ -430,7 +430,7 @@ namespace DongBoDuLieu
         /// <summary>
         /// Same log format for a plain message, without a stack trace.
         /// </summary>
-        public static void ErrorLogging(string ex)
+        public static void ErrorLogging(string message)
         {
             string path = @"C:\LoiDongBo.txt";
             if (!System.IO.File.Exists(path))
@@ -442,13 +442,13 @@ namespace DongBoDuLieu
             {
                 w.WriteLine("=============Error Logging ===========");
                 w.WriteLine("===========Start============= " + DateTime.Now);
-                w.WriteLine("Error Message: " + ex);
+                w.WriteLine("Error Message: " + message);
                 w.WriteLine("===========End============= " + DateTime.Now);
             }
         }
         // Giải quyết tực trạng nảy sinh giữa hai bản ghi mà Mã hang ở cừa hàng này là ID ở cửa hàng kia
         // và ở cừa hàng kia ID ở cừa hàng này là Mã của cửa hàng kia
-        private void NormalLifeConflictMaHang()
+        private void ResolveConflictMaHang()
         {
             SqlConnection cnn1 = new SqlConnection();
             SqlConnection cnn2 = new SqlConnection();
@@ -539,9 +539,9 @@ namespace DongBoDuLieu
                                     // and the insert is left for SynData.
                                     if (dtt.Rows.Count != 0)// ==0 Xung đột Mã hàng không xãy ra, ==0 QUÁ THẢM HỌA
                                     {
-                                        string TespID = dtt.Rows[0]["ID"].ToString();
-                                        string TespMa = dtt.Rows[0]["Ma"].ToString();
-                                        string TespTen = dtt.Rows[0]["Ten"].ToString();
+                                        string TramID = dtt.Rows[0]["ID"].ToString();
+                                        string TramMa = dtt.Rows[0]["Ma"].ToString();
+                                        string TramTen = dtt.Rows[0]["Ten"].ToString();
                                         // All four updates run in one transaction on the branch
                                         // connection. Either the ID and both reference tables move
                                         // together, or the commit is not reached.
@@ -553,14 +553,14 @@ namespace DongBoDuLieu
                                             cmd2.CommandText = "UPDATE VatTuHangHoa SET ID = @NewID, Ten = @Ten WHERE Ma = @Ma";
                                             SetParameter(cmd2, "@NewID", ConflictID);
                                             SetParameter(cmd2, "@Ten", ConflictTen);
-                                            SetParameter(cmd2, "@Ma", TespMa);
+                                            SetParameter(cmd2, "@Ma", TramMa);
                                             cmd2.ExecuteNonQuery();
                                             // Cập nhật lại khoản mục chứng từ
                                             cmd2.CommandText = "UPDATE KhoanMucChungTu SET VatTuHangHoa1ID = @NewID WHERE VatTuHangHoa1ID = @OldID";
                                             // @NewID stays on the command from the step above.
                                             // SetParameter only adds or replaces parameters, so
                                             // later statements reuse it.
-                                            SetParameter(cmd2, "@OldID", TespID);
+                                            SetParameter(cmd2, "@OldID", TramID);
                                             cmd2.ExecuteNonQuery();
                                             // Cập nhật lại Tồn kho
                                             cmd2.CommandText = "UPDATE TonKho SET VatTuHangHoaID = @NewID WHERE VatTuHangHoaID = @OldID";
@@ -681,9 +681,9 @@ namespace DongBoDuLieu
                                         dapt.Fill(dtt);
                                         if (dtt.Rows.Count != 0)// ==0 Xung đột Mã hàng không xãy ra, ==0 QUÁ THẢM HỌA
                                         {
-                                            string TespID = dtt.Rows[0]["ID"].ToString();
-                                            string TespMa = dtt.Rows[0]["Ma"].ToString();
-                                            string TespTen = dtt.Rows[0]["Ten"].ToString();
+                                            string TramID = dtt.Rows[0]["ID"].ToString();
+                                            string TramMa = dtt.Rows[0]["Ma"].ToString();
+                                            string TramTen = dtt.Rows[0]["Ten"].ToString();
                                             SqlTransaction tran = cnn2.BeginTransaction();
                                             cmd2.Transaction = tran;
                                             try
@@ -691,11 +691,11 @@ namespace DongBoDuLieu
                                                 // Cập nhật lại vật tư hàng hóa
                                                 cmd2.CommandText = "UPDATE VatTuHangHoa SET ID = @NewID WHERE Ma = @Ma";
                                                 SetParameter(cmd2, "@NewID", ConflictID);
-                                                SetParameter(cmd2, "@Ma", TespMa);
+                                                SetParameter(cmd2, "@Ma", TramMa);
                                                 cmd2.ExecuteNonQuery();
                                                 // Cập nhật lại khoản mục chứng từ
                                                 cmd2.CommandText = "UPDATE KhoanMucChungTu SET VatTuHangHoa1ID = @NewID WHERE VatTuHangHoa1ID = @OldID";
-                                                SetParameter(cmd2, "@OldID", TespID);
+                                                SetParameter(cmd2, "@OldID", TramID);
                                                 cmd2.ExecuteNonQuery();
                                                 // Cập nhật lại Tồn kho
                                                 cmd2.CommandText = "UPDATE TonKho SET VatTuHangHoaID = @NewID  WHERE VatTuHangHoaID = @OldID";

@@ -71,13 +71,13 @@ namespace DongBoDuLieu
             this.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
             this.Text = "FrmProgressBarControl";
             this.TopMost = true;
-            this.Load += new System.EventHandler(this.FrmProgressBarControl_Load);
+            this.Load += new System.EventHandler(this.FrmProgressBar_Load);
             this.ResumeLayout(false);
             this.PerformLayout();
 
         }
 
-        private void FrmProgressBarControl_Load(object sender, EventArgs e)
+        private void FrmProgressBar_Load(object sender, EventArgs e)
         {
             timerCheckClose.Start();
             // Shrinks the bar to a thin strip; the timer then sets 15 or 30 depending on whether
