@@ -577,7 +577,7 @@ namespace DongBoDuLieu
                                         }
                                         catch (Exception ex)
                                         {
-                                            if (ex is CustomException) throw (CustomException)ex;
+                                            if (ex is CustomException) throw ex;
                                             throw new CustomException(ex.Message);
                                         }
                                     }
@@ -591,7 +591,7 @@ namespace DongBoDuLieu
                         }
                         catch (Exception ex)
                         {
-                            if (ex is CustomException) throw (CustomException)ex;
+                            if (ex is CustomException) throw ex;
                             throw new CustomException(ex.Message);
                         }
                     }
@@ -601,7 +601,7 @@ namespace DongBoDuLieu
                     }
                     catch (Exception ex)
                     {
-                        if (ex is CustomException) throw (CustomException)ex;
+                        if (ex is CustomException) throw ex;
                         throw new CustomException(ex.Message);
                     }
                 }
@@ -715,7 +715,7 @@ namespace DongBoDuLieu
                                             }
                                             catch (Exception ex)
                                             {
-                                                if (ex is CustomException) throw (CustomException)ex;
+                                                if (ex is CustomException) throw ex;
                                                 throw new CustomException(ex.Message);
                                             }
                                         }
@@ -730,7 +730,7 @@ namespace DongBoDuLieu
                         }
                         catch (Exception ex)
                         {
-                            if (ex is CustomException) throw (CustomException)ex;
+                            if (ex is CustomException) throw ex;
                             throw new CustomException(ex.Message);
                         }
                     }
@@ -740,7 +740,7 @@ namespace DongBoDuLieu
                     }
                     catch (Exception ex)
                     {
-                        if (ex is CustomException) throw (CustomException)ex;
+                        if (ex is CustomException) throw ex;
                         throw new CustomException(ex.Message);
                     }
                 }
@@ -752,7 +752,7 @@ namespace DongBoDuLieu
             }
             catch (Exception ex)
             {
-                if (ex is CustomException) throw (CustomException)ex;
+                if (ex is CustomException) throw ex;
                 throw new CustomException(ex.Message);
             }
             finally
@@ -835,7 +835,7 @@ namespace DongBoDuLieu
                     }
                     catch (Exception ex)
                     {
-                        if (ex is CustomException) throw (CustomException)ex;
+                        if (ex is CustomException) throw ex;
                         // Only non-SQL errors get this side label. SQL errors pass through with
                         // the generic message.
                         _ErrorMessage = string.Format("Lỗi xóa dữ liệu mồ côi tại CSDL Trung tâm: " + ex.Message);
@@ -897,7 +897,7 @@ namespace DongBoDuLieu
                     }
                     catch (Exception ex)
                     {
-                        if (ex is CustomException) throw (CustomException)ex;
+                        if (ex is CustomException) throw ex;
                         _ErrorMessage = string.Format("Lỗi xóa dữ liệu mồ côi tại CSDL Trạm: " + ex.Message);
                         throw new CustomException(_ErrorMessage);
                     }
@@ -910,7 +910,7 @@ namespace DongBoDuLieu
             }
             catch (Exception ex)
             {
-                if (ex is CustomException) throw (CustomException)ex;
+                if (ex is CustomException) throw ex;
                 throw new CustomException(ex.Message);
             }
             finally
@@ -955,7 +955,7 @@ namespace DongBoDuLieu
             }
             catch (Exception ex)
             {
-                if (ex is CustomException) throw (CustomException)ex;
+                if (ex is CustomException) throw ex;
                 throw new CustomException(ex.Message);
             }
         }
@@ -991,7 +991,7 @@ namespace DongBoDuLieu
             }
             catch (Exception ex)
             {
-                if (ex is CustomException) throw (CustomException)ex;
+                if (ex is CustomException) throw ex;
                 throw new CustomException(ex.Message);
             }
         }
@@ -1081,7 +1081,7 @@ namespace DongBoDuLieu
             }
             catch (Exception ex)
             {
-                if (ex is CustomException) throw (CustomException)ex;
+                if (ex is CustomException) throw ex;
                 throw new CustomException(ex.Message);
             }
             string values, listOfColumns;
@@ -1115,7 +1115,7 @@ namespace DongBoDuLieu
                 }
                 catch (Exception ex)
                 {
-                    if (ex is CustomException) throw (CustomException)ex;
+                    if (ex is CustomException) throw ex;
                     throw new CustomException(ex.Message);
                 }
             }
@@ -1147,7 +1147,7 @@ namespace DongBoDuLieu
                 }
                 catch (Exception ex)
                 {
-                    if (ex is CustomException) throw (CustomException)ex;
+                    if (ex is CustomException) throw ex;
                     throw new CustomException(ex.Message);
                 }
             }
@@ -1175,7 +1175,7 @@ namespace DongBoDuLieu
             }
             catch (Exception ex)
             {
-                if (ex is CustomException) throw (CustomException)ex;
+                if (ex is CustomException) throw ex;
                 _ErrorMessage = string.Format("Lỗi chuỗi kết nối: {0}", ex.Message);
                 throw new Exception(_ErrorMessage);
             }
