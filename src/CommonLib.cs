@@ -53,7 +53,7 @@ namespace DongBoDuLieu
                     {
                         string soHieu = (string)reader[fieldName];
                         Regex regex =
-                            new Regex(string.Format(@"(?<=.*?)(\d)+", prefix));
+                            new Regex(@"(?<=.*?)(\d)+");
                         Match mat = regex.Match(soHieu);
                         int sonew = 0;
                         try
@@ -114,7 +114,7 @@ namespace DongBoDuLieu
                     String number = (string)reader["So"];
                     if (number.StartsWith(prefix))
                         number = number.Substring(prefix.Length);
-                    Regex reg = new Regex(string.Format(@"(?<=.*)(\d)+"));
+                    Regex reg = new Regex(@"(?<=.*)(\d)+");
                     Match match = reg.Match(number);
                     try
                     {
@@ -261,11 +261,11 @@ namespace DongBoDuLieu
             {
                 cn.Open();
                 SqlCommand cmd = cn.CreateCommand();
-                cmd.CommandText = string.Format("SELECT TOP 1 A.Ngay \n"
+                cmd.CommandText = "SELECT TOP 1 A.Ngay \n"
                     + "FROM (SELECT Ngay FROM ChungTu WHERE LoaiChungTuID = 302 \n"
                     + "UNION \n"
                     + "SELECT ThoiDiem AS Ngay FROM ThoiDiemKhoaSo ) A \n"
-                    + "ORDER BY Ngay DESC");
+                    + "ORDER BY Ngay DESC";
                 SqlDataReader reader=cmd.ExecuteReader();
                 if (reader.Read())
                 {
@@ -305,11 +305,11 @@ namespace DongBoDuLieu
             {
                 cn.Open();
                 SqlCommand cmd = cn.CreateCommand();
-                cmd.CommandText = string.Format("SELECT TOP 1 A.Ngay \n"
+                cmd.CommandText = "SELECT TOP 1 A.Ngay \n"
                     + "FROM (SELECT Ngay FROM ChungTu WHERE Ngay < @ThoiDiem AND LoaiChungTuID = 302 \n"
                     + "UNION \n"
                     + "SELECT ThoiDiem AS Ngay FROM ThoiDiemKhoaSo WHERE ThoiDiem < @ThoiDiem) A \n"
-                    + "ORDER BY Ngay DESC");
+                    + "ORDER BY Ngay DESC";
                 cmd.Parameters.Clear();
                 cmd.Parameters.AddWithValue("ThoiDiem", thoiDiem);
                 SqlDataReader reader = cmd.ExecuteReader();
@@ -535,12 +535,7 @@ namespace DongBoDuLieu
             {
                 sbTemp.Append(b.ToString("x2").ToUpper());
             }
-            String strResult = sbTemp.ToString();
-            sbTemp = null;
-            bytValue = null;
-            HashProvider = null;
-
-            return strResult;
+            return sbTemp.ToString();
         }
 
         #region Ma hoa du lieu su dung TripleDES, Trả về chuoi base64 string

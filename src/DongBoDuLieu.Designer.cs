@@ -22,7 +22,7 @@ namespace DongBoDuLieu {
         private global::System.Data.DataTable _DataTableSynInfo2 = new global::System.Data.DataTable();
         private string _ErrorMessage = "";
         private string _CaptionInShowErrorMessage = "Lỗi đồng bộ";
-        private string _BangCanUuTien = "\'VatTuHangHoa\', \'NhomVatTuHangHoa\', \'DoiTuongNghiepVu\'";
+        private string _BangCanUuTien = "'VatTuHangHoa', 'NhomVatTuHangHoa', 'DoiTuongNghiepVu'";
         private global::System.ComponentModel.IContainer components = null;
     }
 }

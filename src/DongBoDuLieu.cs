@@ -161,9 +161,7 @@ namespace DongBoDuLieu
             get
             {
                 // SQL Server authentication with user and password taken from the settings file.
-                string strTemp = "SERVER = {0}; DATABASE = {1}; UID= {2}; PWD={3}";
-
-                return string.Format(strTemp, LocalSettings.HeThong.DB_Server, LocalSettings.HeThong.DB_Name,
+                return string.Format("SERVER = {0}; DATABASE = {1}; UID= {2}; PWD={3}", LocalSettings.HeThong.DB_Server, LocalSettings.HeThong.DB_Name,
                                                LocalSettings.HeThong.DB_UID, LocalSettings.HeThong.DB_PASS);
             }
         }
@@ -171,9 +169,7 @@ namespace DongBoDuLieu
         {
             get
             {
-                string strTemp = "SERVER = {0}; DATABASE = {1}; UID= {2}; PWD={3}";
-
-                return string.Format(strTemp, LocalSettings.HeThong.DB_Server2, LocalSettings.HeThong.DB_Name2,
+                return string.Format("SERVER = {0}; DATABASE = {1}; UID= {2}; PWD={3}", LocalSettings.HeThong.DB_Server2, LocalSettings.HeThong.DB_Name2,
                                                LocalSettings.HeThong.DB_UID2, LocalSettings.HeThong.DB_PASS2);
             }
         }
@@ -456,7 +452,7 @@ namespace DongBoDuLieu
             cnn2.ConnectionString = this.ConnectionString2;
             SqlCommand cmd1 = cnn1.CreateCommand();
             SqlCommand cmd2 = cnn2.CreateCommand();
-            string recordID = "", tableName = "", ttableName = "", tID = "";
+            string tableName = "", tID = "";
             ChangeType ct = ChangeType.None;
             // Only VatTuHangHoa rows from the loaded SynInfo tables are handled. The tables must
             // already be filled by LoadSyninfoToMemory.
@@ -474,9 +470,7 @@ namespace DongBoDuLieu
                         // Positions follow the SynInfo column order. Index 3 is the record's ID
                         // and index 4 is the change type. Reordering SynInfo columns breaks every
                         // reader of these rows.
-                        recordID = dr[1].ToString();// Ngày chèn
                         tableName = dr[2].ToString();// Tên bản (bảng) dữ liệu
-                        ttableName = tableName + "ID";// Tên trường ID (bản)
                         tID = dr[3].ToString();// Trường ID (bản)
                         ct = (ChangeType)Convert.ToInt32(dr[4].ToString());// Loại cập nhật insert | update | delete
 
@@ -541,7 +535,6 @@ namespace DongBoDuLieu
                                     {
                                         string TramID = dtt.Rows[0]["ID"].ToString();
                                         string TramMa = dtt.Rows[0]["Ma"].ToString();
-                                        string TramTen = dtt.Rows[0]["Ten"].ToString();
                                         // All four updates run in one transaction on the branch
                                         // connection. Either the ID and both reference tables move
                                         // together, or the commit is not reached.
@@ -611,9 +604,7 @@ namespace DongBoDuLieu
                 {
                     try
                     {
-                        recordID = dr[1].ToString();// Ngày chèn
                         tableName = dr[2].ToString();// Tên bản (bảng) dữ liệu
-                        ttableName = tableName + "ID";// Tên trường ID (bản)
                         tID = dr[3].ToString();// Trường ID (bản)
                         ct = (ChangeType)Convert.ToInt32(dr[4].ToString());// Loại cập nhật insert | update | delete
                         try
@@ -672,7 +663,6 @@ namespace DongBoDuLieu
                                         // Rows[0] throws and the whole method stops.
                                         string ConflictID = dtt.Rows[0]["ID"].ToString();
                                         string ConflictMa2 = dtt.Rows[0]["Ma"].ToString();
-                                        string ConflictTen = dtt.Rows[0]["Ten"].ToString();
 
                                         dtt.Clear();
                                         cmd2.CommandText = @"SELECT * FROM VatTuHangHoa WHERE Ma = @Ma";// Lấy thông tin hàng hóa tại trạm (tồn tại)
@@ -683,7 +673,6 @@ namespace DongBoDuLieu
                                         {
                                             string TramID = dtt.Rows[0]["ID"].ToString();
                                             string TramMa = dtt.Rows[0]["Ma"].ToString();
-                                            string TramTen = dtt.Rows[0]["Ten"].ToString();
                                             SqlTransaction tran = cnn2.BeginTransaction();
                                             cmd2.Transaction = tran;
                                             try
@@ -838,7 +827,7 @@ namespace DongBoDuLieu
                         if (ex is CustomException) throw ex;
                         // Only non-SQL errors get this side label. SQL errors pass through with
                         // the generic message.
-                        _ErrorMessage = string.Format("Lỗi xóa dữ liệu mồ côi tại CSDL Trung tâm: " + ex.Message);
+                        _ErrorMessage = "Lỗi xóa dữ liệu mồ côi tại CSDL Trung tâm: " + ex.Message;
                         throw new CustomException(_ErrorMessage);
                     }
                 }
@@ -898,7 +887,7 @@ namespace DongBoDuLieu
                     catch (Exception ex)
                     {
                         if (ex is CustomException) throw ex;
-                        _ErrorMessage = string.Format("Lỗi xóa dữ liệu mồ côi tại CSDL Trạm: " + ex.Message);
+                        _ErrorMessage = "Lỗi xóa dữ liệu mồ côi tại CSDL Trạm: " + ex.Message;
                         throw new CustomException(_ErrorMessage);
                     }
                 }
@@ -1193,7 +1182,7 @@ namespace DongBoDuLieu
                     SqlCommand cmd1, cmd2;
                     SqlDataReader dr1 = null;
                     // I.2
-                    string recordID = "", tableName = "", storeID = "", tableKey = "", sRecordID = "";
+                    string tableName = "", storeID = "", tableKey = "", sRecordID = "";
                     ChangeType changeType = ChangeType.None;
                     // Read once at the start, so a settings change during a pass takes effect on
                     // the next pass.
@@ -1266,7 +1255,6 @@ namespace DongBoDuLieu
                                 {
                                     // SynInfo column order is fixed: 0 entry ID, 1 store, 2 table,
                                     // 3 record ID, 4 change type.
-                                    recordID = dr1_1[0].ToString();// Mã định danh bản ghi để sử lý
                                     storeID = dr1_1[1].ToString();// Mã cửa hàng
                                     tableName = dr1_1[2].ToString();// Tên bản (bảng) dữ liệu
                                     tableKey = tableName + "ID";// Tên trường ID (bản)
@@ -1343,7 +1331,6 @@ namespace DongBoDuLieu
                                     SetParameter(cmd1, "@SynRecordID", sRecordID);
                                     _DataAdapter.SelectCommand = cmd1;
                                     DataTable dt = new DataTable();
-                                    dt.Clear();
                                     // dt holds the source row. If the source no longer has it, dt
                                     // is empty, and the insert and update cases below write
                                     // nothing.
@@ -1519,7 +1506,6 @@ namespace DongBoDuLieu
                             DataRow dr2_1 = _DataTableSynInfo2.Rows[i]; i++;
                             try
                             {
-                                recordID = dr2_1[0].ToString();// Mã định danh bản ghi để sử lý
                                 storeID = dr2_1[1].ToString();// Mã cửa hàng
                                 tableName = dr2_1[2].ToString();// Tên bản (bảng) dữ liệu
                                 tableKey = tableName + "ID";// Tên trường ID (bản)
@@ -1589,7 +1575,6 @@ namespace DongBoDuLieu
                                 SetParameter(cmd2, "@SynRecordID", sRecordID);
                                 _DataAdapter.SelectCommand = cmd2;
                                 DataTable dt = new DataTable();
-                                dt.Clear();
                                 _DataAdapter.Fill(dt);
 
                                 // Clear paramaters
@@ -1736,12 +1721,12 @@ namespace DongBoDuLieu
                         // With 148 done, the notice reads "148 / 150" and is also emailed.
                         if (recordCount - done - done2 == 0 && recordCount != 0)
                         {
-                            _ErrorMessage = string.Format("Đã đồng bộ xong!\nĐược " + numberRowSynAffected + " bản ghi.");
+                            _ErrorMessage = "Đã đồng bộ xong!\nĐược " + numberRowSynAffected + " bản ghi.";
                             ShowMessageAutoClose(_ErrorMessage, "Chương trình đồng bộ", 4000U, true, false);
                         }
                         else if (recordCount != 0)
                         {
-                            _ErrorMessage = string.Format("Chỉ đồng bộ được : " + numberRowSynAffected + " / " + recordCount + " bản ghi.");
+                            _ErrorMessage = "Chỉ đồng bộ được : " + numberRowSynAffected + " / " + recordCount + " bản ghi.";
                             ShowMessageAutoClose(_ErrorMessage, "Chương trình đồng bộ", 4000U, true, true);
                         }
 
