@@ -1433,7 +1433,7 @@ namespace DongBoDuLieu
                                                 throw new CustomException(ex.Message, cmd1.CommandText, cmd2.CommandText);
                                             }
                                             break;
-                                        #endregion / TRƯỜNG HỢP LÀ UODATE
+                                        #endregion / TRƯỜNG HỢP LÀ UPDATE
                                         #region TRƯỜNG HỢP LÀ DELETE
                                         // Delete needs no source data. The target row is removed
                                         // and the entry is cleared, even if the target had no such
