@@ -1250,16 +1250,16 @@ namespace DongBoDuLieu
                             // Central to branch: reads from cnn1/cmd1 and writes with cnn2/cmd2.
                             while (_DataTableSynInfo1.Rows.Count > i)
                             {
-                                DataRow dr1_1 = _DataTableSynInfo1.Rows[i]; i++;
+                                DataRow drSynInfo1 = _DataTableSynInfo1.Rows[i]; i++;
                                 try
                                 {
                                     // SynInfo column order is fixed: 0 entry ID, 1 store, 2 table,
                                     // 3 record ID, 4 change type.
-                                    storeID = dr1_1[1].ToString();// Mã cửa hàng
-                                    tableName = dr1_1[2].ToString();// Tên bản (bảng) dữ liệu
+                                    storeID = drSynInfo1[1].ToString();// Mã cửa hàng
+                                    tableName = drSynInfo1[2].ToString();// Tên bản (bảng) dữ liệu
                                     tableKey = tableName + "ID";// Tên trường ID (bản)
-                                    sRecordID = dr1_1[3].ToString();// Trường ID (bản)
-                                    changeType = (ChangeType)Convert.ToInt32(dr1_1[4].ToString());// Loại cập nhật insert | update | delete
+                                    sRecordID = drSynInfo1[3].ToString();// Trường ID (bản)
+                                    changeType = (ChangeType)Convert.ToInt32(drSynInfo1[4].ToString());// Loại cập nhật insert | update | delete
 
                                     // Mở kết nối
                                     if (!(cnn1.State == ConnectionState.Open)) cnn1.Open();
@@ -1503,14 +1503,14 @@ namespace DongBoDuLieu
 
                         while (_DataTableSynInfo2.Rows.Count > i)
                         {
-                            DataRow dr2_1 = _DataTableSynInfo2.Rows[i]; i++;
+                            DataRow drSynInfo2 = _DataTableSynInfo2.Rows[i]; i++;
                             try
                             {
-                                storeID = dr2_1[1].ToString();// Mã cửa hàng
-                                tableName = dr2_1[2].ToString();// Tên bản (bảng) dữ liệu
+                                storeID = drSynInfo2[1].ToString();// Mã cửa hàng
+                                tableName = drSynInfo2[2].ToString();// Tên bản (bảng) dữ liệu
                                 tableKey = tableName + "ID";// Tên trường ID (bản)
-                                sRecordID = dr2_1[3].ToString();// Trường ID (bản)
-                                changeType = (ChangeType)Convert.ToInt32(dr2_1[4].ToString());// Loại cập nhật insert | update | delete
+                                sRecordID = drSynInfo2[3].ToString();// Trường ID (bản)
+                                changeType = (ChangeType)Convert.ToInt32(drSynInfo2[4].ToString());// Loại cập nhật insert | update | delete
 
                                 // Mở kết nối
                                 if (!(cnn1.State == ConnectionState.Open)) cnn1.Open();
